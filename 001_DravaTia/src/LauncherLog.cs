@@ -13,6 +13,8 @@ internal sealed class LauncherLog
     internal const long MaxFileBytes = 5 * 1024 * 1024;
     private const int HeadBytes = 65536;
     internal static LauncherLog? Current { get; private set; }
+    private static readonly Regex SafeVersionPattern =
+        new(@"[^0-9A-Za-z.+-]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     internal static string Version { get; } = SafeVersion(typeof(LauncherLog).Assembly
         .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
         .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
@@ -24,13 +26,11 @@ internal sealed class LauncherLog
 
     internal Action<string, int>? Reading { get; init; }
 
-    private static readonly Regex SafeVersionPattern =
-        new(@"[^0-9A-Za-z.+-]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex MachineIdPattern = new(
         @"^machine-[0-9a-f]{16}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly HashSet<string> Reserved = new(StringComparer.Ordinal)
     {
-        "at", "action", "session_id", "machine_id", "source", "launcher_version", "outcome"
+        "at", "action", "session_id", "machine_id", "source", "launcher_version", "outcome", "kind", "detail"
     };
     private readonly object gate = new();
     private readonly string directory;

@@ -134,7 +134,7 @@ internal sealed class LauncherUpdate
         string location = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             installFolder);
-        string? directory = Path.GetDirectoryName(Environment.ProcessPath);
+        string? directory = Path.GetDirectoryName(Application.ExecutablePath);
         if (directory is null || !string.Equals(directory, location, StringComparison.OrdinalIgnoreCase))
         {
             // Not the installed copy, or not the profile's installation.
@@ -311,7 +311,7 @@ internal sealed class LauncherUpdate
             HttpCompletionOption.ResponseHeadersRead,
             deadline.Token).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        await using Stream body = await response.Content
+        using Stream body = await response.Content
             .ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
         byte[] bytes = new byte[MaxRecordBytes + 1];
         int length = 0;
@@ -383,9 +383,9 @@ internal sealed class LauncherUpdate
             // Where the server begins cannot be read from where this stopped.
             throw new HttpRequestException("The download did not carry on where it stopped.");
         }
-        await using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+        using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
         FileMode mode = resumed ? FileMode.Append : FileMode.Create;
-        await using FileStream output = new(file, mode, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        using FileStream output = new(file, mode, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         long length = resumed ? existing : 0;
         // A block at a time, written out as it comes; the whole setup is
         // never held in memory.
@@ -417,7 +417,7 @@ internal sealed class LauncherUpdate
             {
                 return false;
             }
-            await using FileStream read = new(file, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
+            using FileStream read = new(file, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
             string actual = Convert.ToHexString(
                 await SHA256.HashDataAsync(read, token).ConfigureAwait(false)).ToLowerInvariant();
             if (string.Equals(actual, release.Sha256, StringComparison.Ordinal))
@@ -1178,7 +1178,7 @@ internal sealed class LauncherUpdate
                     try
                     {
                         using TcpClient caller = await this.listener.AcceptTcpClientAsync(this.stop.Token);
-                        await using NetworkStream stream = caller.GetStream();
+                        using NetworkStream stream = caller.GetStream();
                         StringBuilder head = new();
                         byte[] one = new byte[1];
                         while (!head.ToString().EndsWith("\r\n\r\n")

@@ -25,7 +25,7 @@ internal static class ReleaseSignature
         unchecked((int)0x80092013), // CRYPT_E_REVOCATION_OFFLINE
     ];
     private static readonly Guid VerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-    private static readonly nint NoWindow = new(-1);
+    private static readonly nint NoWindow = -1;
 
     /// <summary>What Windows reports for the file: the signer's subject, and
     /// whether the signing certificate's EKU list holds the release OID.</summary>

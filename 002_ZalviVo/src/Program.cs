@@ -176,7 +176,7 @@ internal static class Program
                 // A new GUID in the name keeps repeated uninstalls from colliding with a copy that
                 // is still running or left behind.
                 var helper = Path.Combine(Path.GetTempPath(), "NorleviaUninstall-" + Guid.NewGuid().ToString("N") + ".exe");
-                File.Copy(Environment.ProcessPath!, helper);
+                File.Copy(Application.ExecutablePath, helper);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(helper,
                     "--remove-worker --parent " + Environment.ProcessId) { UseShellExecute = true });
             }

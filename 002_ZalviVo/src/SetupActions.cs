@@ -81,7 +81,7 @@ static partial class SetupActions
     {
         // Property and method invocation both go through the late-bound shell
         // type.
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic link = shell.CreateShortcut(path);
         link.TargetPath = target;
         link.Arguments = arguments;
@@ -89,8 +89,8 @@ static partial class SetupActions
         link.Description = description;
         link.IconLocation = Path.Combine(installDir, "DravaTia.exe") + ",0";
         link.Save();
-        Marshal.FinalReleaseComObject(link);
-        Marshal.FinalReleaseComObject(shell);
+        if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
+        if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
     }
 
     internal static void Install(bool allowDowngrade = false, bool updating = false)
@@ -149,7 +149,7 @@ static partial class SetupActions
             // leaves the old launcher in place, and the rollback does not need a copy of it.
             using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("DravaTia.exe")!)
             using (var destination = File.Create(incoming)) { source.CopyTo(destination); destination.Flush(true); }
-            File.Copy(Environment.ProcessPath!, Path.Combine(installDir, "ZalviVo.exe"), true);
+            File.Copy(Application.ExecutablePath, Path.Combine(installDir, "ZalviVo.exe"), true);
             File.WriteAllText(edition.StateFile, JsonSerializer.Serialize(record));
             Directory.CreateDirectory(MenuDir);
 
@@ -206,7 +206,7 @@ static partial class SetupActions
             {
                 // Runs in the background, so only the exception type name is written next to the
                 // running executable. Any failure to write it is ignored.
-                var marker = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "install-failed.txt");
+                var marker = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "install-failed.txt");
                 File.WriteAllText(marker, exception.GetType().Name);
             }
             catch (Exception) { }

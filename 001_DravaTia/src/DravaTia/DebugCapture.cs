@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace DravaTia;
 
 internal sealed partial class DebugCapture
 {
