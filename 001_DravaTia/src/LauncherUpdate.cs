@@ -1155,7 +1155,7 @@ internal sealed class LauncherUpdate
     /// real HTTP server lets the launcher's own client and its resumed
     /// downloads be the ones that are tested.
     /// </summary>
-    private sealed class FakeFeed : IDisposable
+    internal sealed class FakeFeed : IDisposable
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         private readonly CancellationTokenSource stop = new();
