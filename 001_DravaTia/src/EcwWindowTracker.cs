@@ -16,11 +16,27 @@ internal sealed class EcwWindowTracker
     [DllImport("user32.dll", EntryPoint = "IsIconic")]
     private static extern bool NativeIsIconic(IntPtr hWnd);
 
+    [DllImport("user32.dll", EntryPoint = "IsWindow")]
+    private static extern bool NativeIsWindow(IntPtr hWnd);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    private static extern IntPtr NativeSetWindowLongPtr(IntPtr hWnd, int index, IntPtr value);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+    private static extern int NativeSetWindowLong(IntPtr hWnd, int index, int value);
+
     internal static IntPtr GetWindow(IntPtr hWnd, uint cmd) => Ask(() => NativeGetWindow(hWnd, cmd), IntPtr.Zero);
 
     internal static IntPtr GetForegroundWindow() => Ask(NativeGetForegroundWindow, IntPtr.Zero);
 
     internal static bool IsIconic(IntPtr hWnd) => Ask(() => NativeIsIconic(hWnd), false);
+
+    internal static bool IsWindow(IntPtr hWnd) => Ask(() => NativeIsWindow(hWnd), false);
+
+    /// <summary>Makes <paramref name="owner"/> the native owner of <paramref name="window"/> (GWLP_HWNDPARENT).</summary>
+    internal static void SetOwner(IntPtr window, IntPtr owner) => Ask(() => IntPtr.Size == 8
+        ? NativeSetWindowLongPtr(window, -8, owner)
+        : (IntPtr)NativeSetWindowLong(window, -8, owner.ToInt32()), IntPtr.Zero);
 
     /// <summary>The main window of the running eCW (WinProjectE), or zero.</summary>
     internal static IntPtr Find()

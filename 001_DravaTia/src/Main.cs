@@ -25,6 +25,11 @@ internal static class App
         ("EcwTargets", EcwTargets.SelfTest),
         ("ProcessCdpLaunch", ProcessCdpLaunch.SelfTest),
         ("WindowPlacement", WindowPlacement.SelfTest),
+        ("WebAuthSelfTest", () =>
+        {
+            if (WebAuthSelfTest.Run().GetAwaiter().GetResult() != 0)
+                throw new Exception("The Companion's web sign-in checks failed; the reason is written above.");
+        }),
         ("LauncherUpdate", LauncherUpdate.SelfTest),
     ];
 
