@@ -39,11 +39,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        private readonly SynchronizationContext? ui = SynchronizationContext.Current;
+        private readonly System.Windows.Forms.Control owner;
         private readonly Dictionary<string, string> scripts = [];
         private int nextScript;
 
-        internal CoreWebView2(CoreWebView2Environment environment) => Environment = environment;
+        internal CoreWebView2(CoreWebView2Environment environment, System.Windows.Forms.Control owner) =>
+            (Environment, this.owner) = (environment, owner);
 
         public CoreWebView2Environment Environment { get; }
         public CoreWebView2Settings Settings { get; } = new();
@@ -92,11 +93,11 @@ namespace Microsoft.Web.WebView2.Core
         public void ReceiveFromPage(string webMessageAsJson) =>
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, webMessageAsJson));
 
-        // Events follow the call on the UI thread's queue, as the runtime raises them.
+        // Events follow the call through the control's own window, as the runtime raises them.
         private void Later(Action raise)
         {
-            if (ui is null) raise();
-            else ui.Post(_ => raise(), null);
+            if (owner.IsHandleCreated) owner.BeginInvoke(raise);
+            else raise();
         }
     }
 
@@ -236,7 +237,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            CoreWebView2 ??= new CoreWebView2(environment ?? await CoreWebView2Environment.CreateAsync());
+            CoreWebView2 ??= new CoreWebView2(environment ?? await CoreWebView2Environment.CreateAsync(), this);
         }
     }
 }
