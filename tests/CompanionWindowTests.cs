@@ -129,7 +129,7 @@ public class CompanionWindowTests
     }
 
     [Fact]
-    public void ALogoutRevokesTheAddressAndEndsEverySessionBeforeThePageIsTold()
+    public async Task ALogoutRevokesTheAddressAndEndsEverySessionBeforeThePageIsTold()
     {
         var profile = NewProfile();
         using var companion = Companion.Open(profile);
@@ -152,7 +152,7 @@ public class CompanionWindowTests
             };
             window.WebCore.Navigate(profile.SidecarOrigin + "/.auth/logout");
         });
-        Assert.True(listing.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Same(listing.Task, await Task.WhenAny(listing.Task, Task.Delay(TimeSpan.FromSeconds(10))));
         // Revoked at once and marked on disk, but the page hears of it only once the sessions are gone.
         Assert.False(companion.Practice.BridgeAllowed);
         Assert.True(File.Exists(window.SignOutMarker));
@@ -161,7 +161,7 @@ public class CompanionWindowTests
         // its awaits only when they complete on it.
         companion.On(() => resume.SetResult(true));
         Companion.Until(() => companion.On(() => window.WebSessionsEnded.IsCompleted));
-        var left = companion.On(() => window.WebCore.CookieManager.GetCookiesAsync("")).Result;
+        var left = await companion.On(() => window.WebCore.CookieManager.GetCookiesAsync(""));
         Assert.Equal(new[] { "trial-session" }, left.Select(c => c.Name).ToArray());
         Assert.False(File.Exists(window.SignOutMarker));
         Assert.Equal(1, companion.Revocations());

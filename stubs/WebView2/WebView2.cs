@@ -57,10 +57,12 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
+#pragma warning disable CS0067 // Only a page or a renderer raises these.
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
         public event EventHandler<object>? WindowCloseRequested;
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed;
+#pragma warning restore CS0067
 
         public void Navigate(string uri) => Later(() =>
         {
