@@ -227,7 +227,7 @@ internal sealed partial class DebugCapture {
             } catch (OperationCanceledException) when (stopping.IsCancellationRequested) {
                 return;
             } catch (Exception error) when (!stopping.IsCancellationRequested) {
-                LauncherLog.Event("app.debug_capture", "failed", ("cdp_connect", LauncherLog.CategoryOf(error)));
+                LauncherLog.Event("app.debug_capture", "failed", new { stage = "cdp_connect", category = LauncherLog.CategoryOf(error) });
                 return;
             } finally {
                 events.Writer.TryComplete();

@@ -26,6 +26,7 @@ internal static class App
         ("ProcessCdpLaunch", ProcessCdpLaunch.SelfTest),
         ("WindowPlacement", WindowPlacement.SelfTest),
         ("LauncherUpdate", LauncherUpdate.SelfTest),
+        ("DebugCapture", DebugCapture.SelfTest),
     ];
 
     [STAThread]
