@@ -31,6 +31,7 @@ internal static class App
                 throw new Exception("The Companion's web sign-in checks failed; the reason is written above.");
         }),
         ("LauncherUpdate", LauncherUpdate.SelfTest),
+        ("DebugCapture", DebugCapture.SelfTest),
     ];
 
     [STAThread]
