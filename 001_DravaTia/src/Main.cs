@@ -1,3 +1,8 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Net.WebSockets;
+using System.Text.Json;
+
 /// <summary>The launcher's start.</summary>
 internal static class App
 {
@@ -16,6 +21,9 @@ internal static class App
           --check-install         report what is found of the installation and of eCW
           --self-test             run the launcher's self-tests
         """;
+
+    /// <summary>How long eCW's page may be gone before the launcher ends with it.</summary>
+    internal static TimeSpan Grace { get; set; } = TimeSpan.FromSeconds(10);
 
     /// <summary>Every self-test this launcher holds, by name.</summary>
     private static readonly (string Name, Action Run)[] SelfTests =
@@ -43,17 +51,19 @@ internal static class App
             return 0;
         }
         if (args.Contains("--self-test")) return SelfTest();
+        var check = args.Contains("--check-install");
+        Options options;
         try
         {
-            Options.Parse(args);
+            options = Options.Parse(Installed(args.Where(a => a != "--check-install").ToArray()));
         }
         catch (ArgumentException error)
         {
-            LauncherNotice.Show(error.Message);
+            if (check) Console.WriteLine(error.Message); else LauncherNotice.Show(error.Message);
             return 2;
         }
-        LauncherNotice.Show("This launcher cannot start eCW yet.");
-        return 1;
+        if (check) return CheckInstall(options).GetAwaiter().GetResult();
+        return Run(options).GetAwaiter().GetResult();
     }
 
     private static int SelfTest()
@@ -73,5 +83,378 @@ internal static class App
             }
         }
         return failed == 0 ? 0 : 1;
+    }
+
+    private static string Home => Path.GetDirectoryName(Application.ExecutablePath)!;
+
+    /// <summary>
+    /// An installed copy takes its profile from setup's installation.json beside it, unless the
+    /// start names one.
+    /// </summary>
+    internal static string[] Installed(string[] args)
+    {
+        try
+        {
+            using var record = JsonDocument.Parse(File.ReadAllText(Path.Combine(Home, "installation.json")));
+            if (args.Any(a => a.Equals("--profile", StringComparison.OrdinalIgnoreCase))) return args;
+            return ["--profile", record.RootElement.GetProperty("profile").GetString()!, .. args];
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or KeyNotFoundException)
+        {
+            return args;
+        }
+    }
+
+    /// <summary>Asks a launcher of this profile that is already running to come forward.</summary>
+    private static bool Forwarded(LauncherProfile profile)
+    {
+        using var pipe = new NamedPipeClientStream(".", "DravaTia-" + profile.Name, PipeDirection.InOut);
+        try
+        {
+            pipe.Connect(500);
+            pipe.WriteByte(1);
+            pipe.Flush();
+            return pipe.ReadByte() == 1;
+        }
+        catch (Exception error) when (error is TimeoutException or IOException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Answers later starts: each brings the window forward, or hears that it is gone.</summary>
+    private static async Task AnswerLaterStarts(LauncherProfile profile, CompanionWindowHost host, CancellationToken token)
+    {
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                using var pipe = new NamedPipeServerStream("DravaTia-" + profile.Name, PipeDirection.InOut, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using var stopping = token.Register(pipe.Dispose);
+                await pipe.WaitForConnectionAsync(token);
+                var answer = new TaskCompletionSource<byte>(TaskCreationOptions.RunContinuationsAsynchronously);
+                if (pipe.ReadByte() == 1) host.Surface(() => answer.TrySetResult(1), () => answer.TrySetResult(0));
+                pipe.WriteByte(await answer.Task.WaitAsync(TimeSpan.FromSeconds(5), token));
+                pipe.Flush();
+            }
+            catch (Exception error) when (error is IOException or TimeoutException)
+            {
+            }
+            catch (Exception) when (token.IsCancellationRequested)
+            {
+                return;
+            }
+        }
+    }
+
+    internal static async Task<int> Run(Options options)
+    {
+        var profile = options.Profile;
+        if (Forwarded(profile)) return 0;
+        LauncherLog.Start(profile.StorageDirectory, Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DravaTiaLauncher", "machine-id"));
+        LauncherLog.Event("app.start", "ok", new { profile = profile.Name, process_cdp = options.ProcessCdp, no_launch = options.NoLaunch });
+        using var cancellation = new CancellationTokenSource();
+        var token = cancellation.Token;
+        var update = LauncherUpdate.For(options);
+        if (update is not null && await update.InstallWaitingAtStart(token))
+        {
+            LauncherLog.Event("app.stop", "ok", new { reason = "update" });
+            return 0;
+        }
+        var updating = update?.RunAsync(token);
+
+        var practice = new EcwOriginBinding(Path.Combine(profile.StorageDirectory, "practice.json"));
+        var eCW = new EcwConnection(options, practice);
+        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind"),
+            practice.IsCurrent, () => new DriveInfo(Path.GetPathRoot(profile.StorageDirectory)!).AvailableFreeSpace);
+        using var host = new CompanionWindowHost(profile, (request, ask) => eCW.Forward(request, capture, ask),
+            eCW.Recover, practice, cancellation, browserArguments: options.CompanionBrowserArguments, update: update);
+        try
+        {
+            await host.StartAsync();
+        }
+        catch (Exception error)
+        {
+            LauncherLog.Event("app.stop", "failed", new { stage = "window", category = LauncherLog.CategoryOf(error) });
+            return 1;
+        }
+        var answering = AnswerLaterStarts(profile, host, token);
+        var outcome = await eCW.Watch(host, capture, token);
+        capture.Set(false, "launcher", null, null);
+        cancellation.Cancel();
+        LauncherLog.Event("app.stop", outcome == 0 ? "ok" : "failed", new { reason = eCW.Ended });
+        host.Dispose();
+        try { await Task.WhenAll(answering, updating ?? Task.CompletedTask); } catch (OperationCanceledException) { }
+        return outcome;
+    }
+
+    /// <summary>What --check-install prints: the installation, the launcher and eCW as found.</summary>
+    internal static async Task<int> CheckInstall(Options options)
+    {
+        var problems = 0;
+        void Say(bool good, string line)
+        {
+            if (!good) problems++;
+            Console.WriteLine((good ? "OK    " : "CHECK ") + line);
+        }
+        var installed = File.Exists(Path.Combine(Home, "installation.json"));
+        Say(installed, installed ? $"Installed in {Home}, profile {options.Profile.Name}." : $"{Home} holds no installation.json.");
+        Say(LauncherRelease.IsReleased(LauncherLog.Version), $"Launcher {LauncherLog.Version} ({LauncherProfile.BuildChannel}).");
+        Say(File.Exists(options.Launcher), $"eCW vendor plugin: {options.Launcher}.");
+        var origin = new EcwOriginBinding(Path.Combine(options.Profile.StorageDirectory, "practice.json")).Origin;
+        Say(origin is not null, origin is null ? "No practice yet: sign in to Norlevia once." : $"Practice eCW address: {origin}.");
+        Say(ProcessCdpLaunch.EcwRunning(), ProcessCdpLaunch.EcwRunning() ? "eCW is running." : "eCW is not running.");
+        var targets = await EcwConnection.List(options.CdpUrl, CancellationToken.None);
+        if (targets is null) Say(false, $"No eCW debugging endpoint at {options.CdpUrl}.");
+        else if (origin is not null && !EcwTargets.CouldBe(targets, origin)) Say(false, "The eCW that is open is another practice's.");
+        else if (origin is not null)
+        {
+            var choice = await EcwTargets.Select(targets, origin, EcwTargets.ProbeSignedIn, CancellationToken.None);
+            Say(choice.Target is not null, choice.Target is not null ? "eCW's page is found." : $"eCW's page is not found: {LauncherLog.EcwCategory(choice.Category!)}.");
+        }
+        return problems == 0 ? 0 : 1;
+    }
+}
+
+/// <summary>
+/// eCW as this launcher sees it: started or attached to, its app page, and the bridge that runs
+/// the Companion's requests in that page.
+/// </summary>
+internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
+{
+    private readonly EcwSession session = new(options, new EcwBridgeState(BridgeSource));
+    private LauncherProfile profile = options.Profile;
+    private volatile CdpTarget? page;
+    private volatile bool signedIn;
+    private IReadOnlyList<CdpTarget> seen = [];
+
+    /// <summary>Why watching ended, for the log.</summary>
+    internal string Ended { get; private set; } = "window_closed";
+
+    /// <summary>
+    /// The bridge: a function of the request, run in eCW's page. The marker names its script, so
+    /// the debug capture tells the launcher's own requests from eCW's.
+    /// </summary>
+    private static string BridgeSource() => $$"""
+        (function (request) {
+        //# sourceURL=norlevia-cdp-bridge-{{Guid.NewGuid():N}}.js
+            switch (request.operation) {
+                case 'current-user-id': return window.global && window.global.TrUserId != null ? String(window.global.TrUserId) : null;
+                default: throw new Error('unsupported operation');
+            }
+        })
+        """;
+
+    /// <summary>The targets of eCW's debugging endpoint, or null when it does not answer.</summary>
+    internal static async Task<IReadOnlyList<CdpTarget>?> List(string cdpUrl, CancellationToken token)
+    {
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+            using var answer = await http.GetAsync(cdpUrl.TrimEnd('/') + "/json/list", token);
+            return JsonSerializer.Deserialize<List<CdpTarget>>(await answer.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+        }
+        catch (Exception error) when (error is HttpRequestException or JsonException or TaskCanceledException && !token.IsCancellationRequested)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Starts eCW with this launcher's debugging port. An eCW already open was started without it,
+    /// so it is asked to close first.
+    /// </summary>
+    private async Task<bool> Launch(CancellationToken token)
+    {
+        if (ProcessCdpLaunch.EcwRunning())
+        {
+            if (MessageBox.Show("eCW is open. Norlevia opens eCW itself, so it closes eCW first. Save your work in eCW, then choose OK.",
+                    "Norlevia", MessageBoxButtons.OKCancel) != DialogResult.OK)
+            {
+                Ended = "ecw_open";
+                return false;
+            }
+            ProcessCdpLaunch.CloseEcw();
+            for (var i = 0; i < 30 && ProcessCdpLaunch.EcwRunning(); i++) await Task.Delay(1000, token);
+            if (ProcessCdpLaunch.EcwRunning())
+            {
+                Ended = "ecw_open";
+                LauncherNotice.Show("eCW is still open. Close eCW, then open Norlevia again.");
+                return false;
+            }
+        }
+        var start = new ProcessStartInfo(options.Launcher, profile.EcwUrl);
+        ProcessCdpLaunch.Configure(start, new Uri(options.CdpUrl).Port);
+        try
+        {
+            Process.Start(start)?.Dispose();
+            LauncherLog.Event("ecw.launch", "ok");
+            return true;
+        }
+        catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
+        {
+            Ended = "launch_failed";
+            LauncherLog.Event("ecw.launch", "failed", new { category = LauncherLog.CategoryOf(error) });
+            LauncherNotice.Show("Norlevia could not start eCW. Check that the eCW plugin is installed: " + options.Launcher);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Waits for the practice and eCW's page, then follows eCW until its page has been gone for
+    /// the grace: its sign-in, its window and the pages a recording follows.
+    /// </summary>
+    internal async Task<int> Watch(CompanionWindowHost host, DebugCapture capture, CancellationToken token)
+    {
+        try
+        {
+            // The practice's address comes from the Norlevia sign-in the first time.
+            while (practice.Origin is null) await Task.Delay(1000, token);
+            profile = options.Profile with { EcwOrigin = practice.Origin };
+            practice.OnScreen = origin => EcwTargets.CouldBe(seen, origin);
+            if (options.ProcessCdp ? !await Launch(token)
+                : !options.NoLaunch && Process.Start(new ProcessStartInfo(options.Launcher, profile.EcwUrl) { UseShellExecute = true }) is null)
+            {
+                return 1;
+            }
+            var clock = Stopwatch.StartNew();
+            var lifetime = new EcwLifetime(App.Grace);
+            string[] attached = [];
+            while (true)
+            {
+                var targets = await List(options.CdpUrl, token) ?? [];
+                seen = targets;
+                if (page is null || !targets.Any(t => t.Id == page.Id))
+                {
+                    var choice = await EcwTargets.Select(targets, profile.EcwOrigin, EcwTargets.ProbeSignedIn, token);
+                    page = choice.Target;
+                    if (page is not null)
+                    {
+                        attached = [page.Id];
+                        LauncherLog.Event("ecw.attach", "ok", new { pages = choice.AppPages });
+                    }
+                    else if (attached.Length == 0 && clock.Elapsed.TotalSeconds > options.StartupTimeoutSeconds)
+                    {
+                        var elsewhere = !EcwTargets.CouldBe(targets, profile.EcwOrigin);
+                        Ended = elsewhere ? "other_practice" : "not_found";
+                        LauncherLog.Event("ecw.attach", "failed", new { category = elsewhere ? "other" : LauncherLog.EcwCategory(choice.Category!) });
+                        LauncherNotice.Show(elsewhere
+                            ? "The eCW that is open is another practice's. Close it, then open Norlevia again."
+                            : "Norlevia could not find eCW. Sign in to eCW, then open Norlevia again.");
+                        return 1;
+                    }
+                }
+                var relevant = targets.Where(t => EcwLifetime.IsRelevant(t, profile, attached)).ToList();
+                signedIn = page is { } current && await EcwTargets.ProbeSignedIn(current, token) == true;
+                host.SetSignedIn(signedIn);
+                host.BindEcwWindow(EcwWindowTracker.Find());
+                capture.Track(relevant.Select(t => (t.Id, t.Url, t.WebSocketDebuggerUrl)));
+                if (lifetime.ShouldExit(attached.Length > 0, relevant.Count > 0, clock.Elapsed))
+                {
+                    Ended = "ecw_closed";
+                    return 0;
+                }
+                await Task.Delay(1000, token);
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// One Companion request, run only while the practice is confirmed: in eCW's page through the
+    /// bridge, or, for "debug-capture", the recording turned on or off under this ticket.
+    /// </summary>
+    internal async Task<JsonElement> Forward(JsonElement request, DebugCapture capture, CancellationToken token)
+    {
+        var clock = Stopwatch.StartNew();
+        var id = request.TryGetProperty("id", out var given) ? given.Clone() : default;
+        string? category = null, detail = null;
+        JsonElement Refusal() => JsonSerializer.SerializeToElement(new { channel = "dravatia-response", id, error = "refused", diagnostic = new { category } });
+        var answer = await practice.Gate(async ticket =>
+        {
+            try
+            {
+                return JsonSerializer.SerializeToElement(new { channel = "dravatia-response", id, result = await Run(request, capture, ticket, token) });
+            }
+            catch (Exception error) when (error is not OperationCanceledException || !token.IsCancellationRequested)
+            {
+                (category, detail) = error switch
+                {
+                    EcwRefusal refusal => (refusal.Category, refusal.Detail),
+                    OperationCanceledException or TimeoutException => ("launcher_page_response_timeout", "timeout"),
+                    WebSocketException or IOException => ("launcher_connection_failure", null),
+                    _ => ("launcher_cdp_failure", null),
+                };
+                return Refusal();
+            }
+        }, () =>
+        {
+            category = "launcher_target_missing";
+            return Task.FromResult(Refusal());
+        });
+        LauncherLog.Event(LauncherLog.EcwAction(request), category is null ? "ok" : "failed",
+            new { category = category is null ? null : LauncherLog.EcwCategory(category, detail), duration_ms = clock.ElapsedMilliseconds });
+        return answer;
+    }
+
+    private async Task<JsonElement?> Run(JsonElement request, DebugCapture capture, long ticket, CancellationToken token)
+    {
+        if (request.TryGetProperty("operation", out var operation) && operation.ValueKind == JsonValueKind.String
+            && operation.GetString() == "debug-capture")
+        {
+            var input = request.GetProperty("input");
+            capture.Set(input.GetProperty("on").GetBoolean(), "companion",
+                input.TryGetProperty("recordingId", out var recording) ? recording.GetString() : null, ticket);
+            return JsonSerializer.SerializeToElement(new { on = capture.On });
+        }
+        var target = page ?? throw new EcwRefusal("launcher_target_missing");
+        if (!signedIn) throw new EcwRefusal("launcher_target_missing", "ecw_not_signed_in");
+        if (!Uri.TryCreate(target.WebSocketDebuggerUrl, UriKind.Absolute, out var endpoint) || !endpoint.IsLoopback)
+            throw new EcwRefusal("launcher_target_missing");
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+        deadline.CancelAfter(TimeSpan.FromSeconds(15));
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(endpoint, deadline.Token);
+        var result = await new CdpClient(socket).Call("Runtime.evaluate", new
+        {
+            expression = session.Bridge.Source + "(" + request.GetRawText() + ")",
+            awaitPromise = true,
+            returnByValue = true,
+        }, deadline.Token);
+        if (result.TryGetProperty("exceptionDetails", out _)) throw new EcwRefusal("launcher_evaluation_failure");
+        return result.GetProperty("result").TryGetProperty("value", out var value) ? value.Clone() : null;
+    }
+
+    /// <summary>
+    /// The Companion's call after a failed request: eCW's page is chosen again and the bridge
+    /// renewed. The Companion is trusted with eCW only while a page is there.
+    /// </summary>
+    internal async Task<JsonElement> Recover(CancellationToken token)
+    {
+        await session.Bridge.RecoveryGate.WaitAsync(token);
+        try
+        {
+            var choice = await EcwTargets.Select(await List(options.CdpUrl, token) ?? [], profile.EcwOrigin, EcwTargets.ProbeSignedIn, token);
+            page = choice.Target ?? page;
+            session.Bridge.Rotate();
+            LauncherLog.Recovery("ecw.recover", choice.Target is null ? "failed" : "ok",
+                new { category = choice.Category is null ? null : LauncherLog.EcwCategory(choice.Category) }, error: choice.Target is null);
+            return JsonSerializer.SerializeToElement(new { trustedCompanion = page is not null });
+        }
+        finally
+        {
+            session.Bridge.RecoveryGate.Release();
+        }
+    }
+
+    private sealed class EcwRefusal(string category, string? detail = null) : Exception
+    {
+        internal string Category => category;
+        internal string? Detail => detail;
     }
 }
