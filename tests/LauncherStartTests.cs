@@ -55,6 +55,9 @@ public sealed class LauncherStartTests : IDisposable
         var run = App.Run(Attach());
         await Until(() => Log("launcher").Any(line => line.Contains("\"ecw.attach\"")));
         Assert.False(run.IsCompleted);
+        // A second start brings this one's window forward and ends.
+        Assert.Equal(0, await App.Run(Attach()).WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Single(Log("launcher"), line => line.Contains("\"app.start\""));
         ecw.Pages = [];
         Assert.Equal(0, await run.WaitAsync(TimeSpan.FromSeconds(20)));
         var log = Log("launcher");
