@@ -141,7 +141,7 @@ internal sealed partial class DebugCapture {
                 waitingRequest.Path = waitingRequest.Frame = "/{cut}";
                 waitingRequest.Query = ["{cut}"];
                 waitingRequest.Form = null;
-                waitingRequest.Body = null;
+                waitingRequest.Body = waitingRequest.HasPostData ? "cut" : null;
                 cost = 256;
             }
             if (waitingRequest.HasPostData && !waitingRequest.BodyTaken) waitingRequest.Body = "cut";
