@@ -334,7 +334,7 @@ internal sealed partial class DebugCapture {
         }
     }
 
-    private sealed class FakeDebuggingPeer : IDisposable {
+    internal sealed class FakeDebuggingPeer : IDisposable {
         private int clicked;
         private readonly bool refuseNetwork;
         private readonly System.Net.Sockets.TcpListener listener = new(System.Net.IPAddress.Loopback, 0);
