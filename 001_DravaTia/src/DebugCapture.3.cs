@@ -7,7 +7,8 @@ using System.Text.Json;
 /// The capture itself: on only while a recording is asked for under a ticket eCW still holds,
 /// its records written to their own day file, one session per eCW page.
 /// </summary>
-internal sealed partial class DebugCapture {
+internal sealed partial class DebugCapture
+{
     /// <summary>Below this much free space on the log's disk, records are dropped and counted.</summary>
     internal const long MinFreeBytes = 512L * 1024 * 1024;
 
