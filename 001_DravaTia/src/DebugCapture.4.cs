@@ -104,8 +104,8 @@ internal sealed partial class DebugCapture {
             var address = Text(request, "url");
             // An address past what Uri reads is still the page's own; its parts are then read
             // from the text.
-            Uri.TryCreate(address, UriKind.Absolute, out var url);
-            if (OriginOf(address) != origin || origin.Length == 0) return;
+            var from = Uri.TryCreate(address, UriKind.Absolute, out var url) ? url.GetLeftPart(UriPartial.Authority) : Parts(address).Origin;
+            if (from != origin || origin.Length == 0) return;
             var documentUrl = Text(parameters, "documentURL");
             if (type == "Document" && Text(parameters, "frameId") == targetId) {
                 write("ecw.screen", new Dictionary<string, object> { ["frame"] = TemplatePath(url?.AbsolutePath ?? Parts(address).Path), ["top"] = true });
