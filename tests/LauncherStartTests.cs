@@ -89,18 +89,25 @@ public sealed class LauncherStartTests : IDisposable
     }
 
     [Fact]
-    public async Task ARecordingTurnedOnWritesThePagesRequests()
+    public async Task ARecordingTurnedOnWritesThePagesRequestsAndThePageReadsItByPages()
     {
         var practice = Practice(confirmed: true);
         using var stop = new CancellationTokenSource();
         var eCW = new EcwConnection(Attach(), practice);
-        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind"), practice.IsCurrent, null);
+        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind", deletesSent: true), practice.IsCurrent, null);
         using var host = new CompanionWindowHost(profile, (_, _) => throw new InvalidOperationException(), eCW.Recover, practice, stop);
         var watching = eCW.Watch(host, capture, stop.Token);
         var on = JsonDocument.Parse($"{{\"id\":\"1\",\"operation\":\"debug-capture\",\"input\":{{\"on\":true,\"recordingId\":\"{Guid.NewGuid()}\"}}}}").RootElement;
         Assert.True((await eCW.Forward(on, capture, stop.Token)).GetProperty("result").GetProperty("on").GetBoolean());
         await Until(() => Log("debug").Any(line => line.Contains("\"ecw.request\"")));
         Assert.Contains(Log("debug"), line => line.Contains("\"/mobiledoc/emr/api/patients\""));
+
+        // The page sends the recording on by pages, naming what it has sent.
+        JsonElement Read(string cursor) => JsonDocument.Parse($"{{\"id\":\"2\",\"operation\":\"read-log\",\"input\":{{\"log\":\"debug\"{cursor}}}}}").RootElement;
+        var page = (await eCW.Forward(Read(""), capture, stop.Token)).GetProperty("result");
+        Assert.Contains(page.GetProperty("Events").EnumerateArray(), e => e.GetProperty("kind").GetString() == "ecw.request");
+        var next = (await eCW.Forward(Read(",\"cursor\":" + page.GetProperty("Next").GetRawText()), capture, stop.Token)).GetProperty("result");
+        Assert.DoesNotContain(next.GetProperty("Events").EnumerateArray(), e => e.GetProperty("kind").GetString() == "ecw.request");
         capture.Set(false, "test", null, null);
         stop.Cancel();
         await watching;

@@ -167,7 +167,7 @@ internal static class App
 
         var practice = new EcwOriginBinding(Path.Combine(profile.StorageDirectory, "practice.json"));
         var eCW = new EcwConnection(options, practice);
-        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind"),
+        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind", deletesSent: true),
             practice.IsCurrent, () => new DriveInfo(Path.GetPathRoot(profile.StorageDirectory)!).AvailableFreeSpace);
         using var host = new CompanionWindowHost(profile, (request, ask) => eCW.Forward(request, capture, ask),
             eCW.Recover, practice, cancellation, browserArguments: options.CompanionBrowserArguments, update: update);
@@ -367,7 +367,8 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
 
     /// <summary>
     /// One Companion request, run only while the practice is confirmed: in eCW's page through the
-    /// bridge, or, for "debug-capture", the recording turned on or off under this ticket.
+    /// bridge; or by the launcher: "debug-capture" turns the recording on or off under this ticket,
+    /// and "read-log" reads the next page of the launcher's log or the recording's.
     /// </summary>
     internal async Task<JsonElement> Forward(JsonElement request, DebugCapture capture, CancellationToken token)
     {
@@ -397,20 +398,35 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
             category = "launcher_target_missing";
             return Task.FromResult(Refusal());
         });
-        LauncherLog.Event(LauncherLog.EcwAction(request), category is null ? "ok" : "failed",
-            new { category = category is null ? null : LauncherLog.EcwCategory(category, detail), duration_ms = clock.ElapsedMilliseconds });
+        if (Local(request) is null)
+        {
+            LauncherLog.Event(LauncherLog.EcwAction(request), category is null ? "ok" : "failed",
+                new { category = category is null ? null : LauncherLog.EcwCategory(category, detail), duration_ms = clock.ElapsedMilliseconds });
+        }
         return answer;
     }
 
+    /// <summary>The operations the launcher answers itself rather than eCW's page.</summary>
+    private static string? Local(JsonElement request) =>
+        request.TryGetProperty("operation", out var operation) && operation.ValueKind == JsonValueKind.String
+            && operation.GetString() is "debug-capture" or "read-log" ? operation.GetString() : null;
+
     private async Task<JsonElement?> Run(JsonElement request, DebugCapture capture, long ticket, CancellationToken token)
     {
-        if (request.TryGetProperty("operation", out var operation) && operation.ValueKind == JsonValueKind.String
-            && operation.GetString() == "debug-capture")
+        var input = request.TryGetProperty("input", out var given) ? given : default;
+        switch (Local(request))
         {
-            var input = request.GetProperty("input");
-            capture.Set(input.GetProperty("on").GetBoolean(), "companion",
-                input.TryGetProperty("recordingId", out var recording) ? recording.GetString() : null, ticket);
-            return JsonSerializer.SerializeToElement(new { on = capture.On });
+            case "debug-capture":
+                capture.Set(input.GetProperty("on").GetBoolean(), "companion",
+                    input.TryGetProperty("recordingId", out var recording) ? recording.GetString() : null, ticket);
+                return JsonSerializer.SerializeToElement(new { on = capture.On });
+            case "read-log":
+                // The page sends a log on by pages: each read names what it has sent, and a
+                // recording's days that are wholly sent are deleted before the next page is read.
+                var log = input.TryGetProperty("log", out var which) && which.GetString() == "debug" ? capture.Log : LauncherLog.Current!;
+                var sent = input.TryGetProperty("cursor", out var cursor) ? cursor.Deserialize<LauncherLog.Cursor>() : null;
+                log.DeleteRead(sent);
+                return JsonSerializer.SerializeToElement(log.Read(sent));
         }
         var target = page ?? throw new EcwRefusal("launcher_target_missing");
         if (!signedIn) throw new EcwRefusal("launcher_target_missing", "ecw_not_signed_in");
