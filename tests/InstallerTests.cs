@@ -132,6 +132,14 @@ public sealed class InstallerTests : IDisposable
         using (var registry = SetupActions.UserRegistry())
         using (var key = registry.OpenSubKey(edition.UninstallKey)!)
             Assert.Equal(SetupActions.BuildVersion, key.GetValue("DisplayVersion"));
+        // The installed launcher runs: each of its self-tests says PASS or FAIL.
+        using (var launcher = Run(Path.Combine(edition.InstallDir, "DravaTia.exe"), "--self-test", work))
+        {
+            var said = launcher.StandardOutput.ReadToEnd();
+            Assert.True(launcher.WaitForExit(180_000));
+            foreach (var name in new[] { "LauncherLog", "EcwLifetime", "EcwTargets", "ProcessCdpLaunch", "WindowPlacement", "WebAuthSelfTest", "LauncherUpdate", "DebugCapture" })
+                Assert.Matches($"(?m)^(PASS: {name}|FAIL: {name}: )", said);
+        }
 
         // A newer version installed, by the record or else by the uninstall entry.
         File.WriteAllText(edition.StateFile, JsonSerializer.Serialize(record with { Version = "2099.01.01.1+abcdef0" }));
