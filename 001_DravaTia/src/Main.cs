@@ -42,9 +42,16 @@ internal static class App
         ("DebugCapture", DebugCapture.SelfTest),
     ];
 
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
+
     [STAThread]
     internal static int Main(string[] args)
     {
+        // A Windows program has no console of its own: what it prints goes to the one it was started
+        // from (the installer's "Check" shortcut runs it in cmd.exe). Elsewhere the console is there.
+        try { AttachConsole(-1); }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException) { }
         if (args.Contains("--help"))
         {
             Console.WriteLine(Usage);
