@@ -33,6 +33,16 @@ public sealed class LauncherStartTests : IDisposable
         Assert.True(done());
     }
 
+    /// <summary>eCW followed as the launcher follows it, with a window host that was never opened.</summary>
+    private (EcwOriginBinding, EcwConnection, DebugCapture, Task<int>) Watch(bool confirmed, CancellationTokenSource stop)
+    {
+        var practice = Practice(confirmed);
+        var eCW = new EcwConnection(Attach(), practice);
+        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind", deletesSent: true), practice.IsCurrent, null);
+        var host = new CompanionWindowHost(profile, (_, _) => throw new InvalidOperationException(), eCW.Recover, practice, stop);
+        return (practice, eCW, capture, eCW.Watch(host, capture, stop.Token));
+    }
+
     private string[] Log(string prefix) => Directory.GetFiles(profile.StorageDirectory, prefix + "-*.jsonl").SelectMany(File.ReadAllLines).ToArray();
 
     [Fact]
@@ -68,12 +78,8 @@ public sealed class LauncherStartTests : IDisposable
     [Fact]
     public async Task ABridgeRequestAnswersFromEcwsPageOnlyOnceTheOriginIsConfirmed()
     {
-        var practice = Practice(confirmed: false);
         using var stop = new CancellationTokenSource();
-        var eCW = new EcwConnection(Attach(), practice);
-        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind"), practice.IsCurrent, null);
-        using var host = new CompanionWindowHost(profile, (_, _) => throw new InvalidOperationException(), eCW.Recover, practice, stop);
-        var watching = eCW.Watch(host, capture, stop.Token);
+        var (practice, eCW, capture, watching) = Watch(confirmed: false, stop);
         await Until(() => ecw.Methods.Count(m => m == "Runtime.evaluate") >= 2);
         var request = JsonDocument.Parse("{\"id\":\"7\",\"operation\":\"current-user-id\"}").RootElement;
 
@@ -91,12 +97,8 @@ public sealed class LauncherStartTests : IDisposable
     [Fact]
     public async Task ARecordingTurnedOnWritesThePagesRequestsAndThePageReadsItByPages()
     {
-        var practice = Practice(confirmed: true);
         using var stop = new CancellationTokenSource();
-        var eCW = new EcwConnection(Attach(), practice);
-        var capture = new DebugCapture(new LauncherLog(profile.StorageDirectory, prefix: "debug", recordKey: "kind", deletesSent: true), practice.IsCurrent, null);
-        using var host = new CompanionWindowHost(profile, (_, _) => throw new InvalidOperationException(), eCW.Recover, practice, stop);
-        var watching = eCW.Watch(host, capture, stop.Token);
+        var (practice, eCW, capture, watching) = Watch(confirmed: true, stop);
         var on = JsonDocument.Parse($"{{\"id\":\"1\",\"operation\":\"debug-capture\",\"input\":{{\"on\":true,\"recordingId\":\"{Guid.NewGuid()}\"}}}}").RootElement;
         Assert.True((await eCW.Forward(on, capture, stop.Token)).GetProperty("result").GetProperty("on").GetBoolean());
         await Until(() => Log("debug").Any(line => line.Contains("\"ecw.request\"")));

@@ -270,12 +270,12 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
     }
 
     /// <summary>
-    /// Starts eCW with this launcher's debugging port. An eCW already open was started without it,
-    /// so it is asked to close first.
+    /// Starts eCW through its URL launcher. With --process-cdp it gets this launcher's debugging
+    /// port; an eCW already open was started without it, so it is asked to close first.
     /// </summary>
     private async Task<bool> Launch(CancellationToken token)
     {
-        if (ProcessCdpLaunch.EcwRunning())
+        if (options.ProcessCdp && ProcessCdpLaunch.EcwRunning())
         {
             if (MessageBox.Show("eCW is open. Norlevia opens eCW itself, so it closes eCW first. Save your work in eCW, then choose OK.",
                     "Norlevia", MessageBoxButtons.OKCancel) != DialogResult.OK)
@@ -292,8 +292,8 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
                 return false;
             }
         }
-        var start = new ProcessStartInfo(options.Launcher, profile.EcwUrl);
-        ProcessCdpLaunch.Configure(start, new Uri(options.CdpUrl).Port);
+        var start = new ProcessStartInfo(options.Launcher, profile.EcwUrl) { UseShellExecute = true };
+        if (options.ProcessCdp) ProcessCdpLaunch.Configure(start, new Uri(options.CdpUrl).Port);
         try
         {
             Process.Start(start)?.Dispose();
@@ -321,11 +321,7 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
             while (practice.Origin is null) await Task.Delay(1000, token);
             profile = options.Profile with { EcwOrigin = practice.Origin };
             practice.OnScreen = origin => EcwTargets.CouldBe(seen, origin);
-            if (options.ProcessCdp ? !await Launch(token)
-                : !options.NoLaunch && Process.Start(new ProcessStartInfo(options.Launcher, profile.EcwUrl) { UseShellExecute = true }) is null)
-            {
-                return 1;
-            }
+            if (!options.NoLaunch && !await Launch(token)) return 1;
             var clock = Stopwatch.StartNew();
             var lifetime = new EcwLifetime(App.Grace);
             string[] attached = [];
