@@ -95,6 +95,31 @@ public sealed class LauncherStartTests : IDisposable
     }
 
     [Fact]
+    public async Task ARequestThatFailsInAReplacedPageIsRecoveredOnceFromTheNewPage()
+    {
+        LauncherLog.Start(profile.StorageDirectory, Path.Combine(profile.StorageDirectory, "machine-id"));
+        using var stop = new CancellationTokenSource();
+        var (practice, eCW, capture, watching) = Watch(confirmed: true, stop);
+        await Until(() => ecw.Methods.Count(m => m == "Runtime.evaluate") >= 2);
+        // Watching ends, so only the recovery can find the new page.
+        stop.Cancel();
+        await watching;
+        using var asking = new CancellationTokenSource();
+        // A window made here would leave its synchronization context on the test's thread, which pumps no messages.
+        var context = SynchronizationContext.Current;
+        using var window = new CompanionWindow(profile, (request, ask) => eCW.Forward(request, capture, ask), eCW.Recover, practice, asking);
+        SynchronizationContext.SetSynchronizationContext(context);
+        var request = JsonDocument.Parse("{\"id\":\"7\",\"operation\":\"current-user-id\"}").RootElement;
+        Assert.Contains("\"result\":\"4242\"", await window.Bridge(request));
+        ecw.Pages = [("page2", Origin + EcwTargets.AppPath)];
+        Assert.Contains("\"result\":\"4242\"", await window.Bridge(request));
+        Assert.Contains(Log("launcher"), line => line.Contains("\"ecw.recover\"") && line.Contains("\"ok\""));
+        var bridges = ecw.Expressions.Where(e => e.Contains("current-user-id"))
+            .Select(e => System.Text.RegularExpressions.Regex.Match(e, "norlevia-cdp-bridge-\\w+").Value).ToArray();
+        Assert.Equal(2, bridges.Distinct().Count());
+    }
+
+    [Fact]
     public async Task ARecordingTurnedOnWritesThePagesRequestsAndThePageReadsItByPages()
     {
         using var stop = new CancellationTokenSource();
@@ -137,12 +162,24 @@ public sealed class LauncherStartTests : IDisposable
     }
 
     [Fact]
-    public void TheUpdaterRunsOnlyForAnInstalledReleasedCopyStartedWithProcessCdp()
+    public void AnInstalledCopyTakesItsRecordAndTheUpdaterRunsOnlyForAReleasedOneStartedWithProcessCdp()
     {
         var options = Options.Parse(["--process-cdp"], "staging") with { Profile = LauncherProfile.Staging };
         Assert.Null(LauncherUpdate.For(options));
         Assert.Null(LauncherUpdate.For(options with { ProcessCdp = false }));
         Assert.Null(LauncherUpdate.For(options with { Profile = LauncherProfile.Dev }));
+        // An installed copy started plainly takes its profile and --process-cdp from setup's record.
+        var record = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "installation.json");
+        File.WriteAllText(record, """{"profile":"staging","processCdp":true}""");
+        try
+        {
+            Assert.Equal(["--profile", "staging", "--process-cdp"], App.Installed([]));
+            Assert.Equal(["--profile", "dev", "--no-launch"], App.Installed(["--profile", "dev", "--no-launch"]));
+        }
+        finally
+        {
+            File.Delete(record);
+        }
     }
 
     /// <summary>
@@ -182,6 +219,11 @@ public sealed class LauncherStartTests : IDisposable
             var one = new byte[1];
             while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(one, 0, 1) == 1) head.Append((char)one[0]);
             var key = System.Text.RegularExpressions.Regex.Match(head.ToString(), "Sec-WebSocket-Key: (\\S+)").Groups[1].Value;
+            if (key.Length > 0 && !Pages.Any(p => head.ToString().StartsWith($"GET /devtools/page/{p.Id} ")))
+            {
+                await Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                return;
+            }
             if (key.Length == 0)
             {
                 var list = JsonSerializer.SerializeToUtf8Bytes(Pages.Select(p => new

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// Finds eCW's window and asks Windows about windows. Where user32 is missing (not Windows), each
 /// call answers as Windows does when it finds nothing.
 /// </summary>
-internal sealed class EcwWindowTracker
+internal static class EcwWindowTracker
 {
     [DllImport("user32.dll", EntryPoint = "GetWindow")]
     private static extern IntPtr NativeGetWindow(IntPtr hWnd, uint cmd);

@@ -96,13 +96,16 @@ internal static class App
 
     /// <summary>
     /// An installed copy takes its profile from setup's installation.json beside it, unless the
-    /// start names one.
+    /// start names one, and its process mode when the start names neither --process-cdp nor --no-launch.
     /// </summary>
     internal static string[] Installed(string[] args)
     {
         try
         {
             using var record = JsonDocument.Parse(File.ReadAllText(Path.Combine(Home, "installation.json")));
+            if (!args.Any(a => a is "--process-cdp" or "--no-launch")
+                && record.RootElement.TryGetProperty("processCdp", out var processCdp) && processCdp.ValueKind == JsonValueKind.True)
+                args = ["--process-cdp", .. args];
             if (args.Any(a => a.Equals("--profile", StringComparison.OrdinalIgnoreCase))) return args;
             return ["--profile", record.RootElement.GetProperty("profile").GetString()!, .. args];
         }
@@ -112,10 +115,13 @@ internal static class App
         }
     }
 
+    /// <summary>The pipe of this profile's running launcher, one per Windows session (Remote Desktop users each have one).</summary>
+    private static string PipeName(LauncherProfile profile) => $"DravaTia-{Process.GetCurrentProcess().SessionId}-{profile.Name}";
+
     /// <summary>Asks a launcher of this profile that is already running to come forward.</summary>
     private static bool Forwarded(LauncherProfile profile)
     {
-        using var pipe = new NamedPipeClientStream(".", "DravaTia-" + profile.Name, PipeDirection.InOut);
+        using var pipe = new NamedPipeClientStream(".", PipeName(profile), PipeDirection.InOut);
         try
         {
             pipe.Connect(500);
@@ -136,7 +142,7 @@ internal static class App
         {
             try
             {
-                using var pipe = new NamedPipeServerStream("DravaTia-" + profile.Name, PipeDirection.InOut, 1,
+                using var pipe = new NamedPipeServerStream(PipeName(profile), PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 using var stopping = token.Register(pipe.Dispose);
                 await pipe.WaitForConnectionAsync(token);
@@ -145,8 +151,10 @@ internal static class App
                 pipe.WriteByte(await answer.Task.WaitAsync(TimeSpan.FromSeconds(5), token));
                 pipe.Flush();
             }
-            catch (Exception error) when (error is IOException or TimeoutException)
+            catch (Exception error) when (error is IOException or TimeoutException && !token.IsCancellationRequested)
             {
+                // A pipe that could not be made or answered is tried again after a moment, not at once.
+                await Task.Delay(500, token);
             }
             catch (Exception) when (token.IsCancellationRequested)
             {
@@ -212,7 +220,8 @@ internal static class App
         Say(File.Exists(options.Launcher), $"eCW vendor plugin: {options.Launcher}.");
         var origin = new EcwOriginBinding(Path.Combine(options.Profile.StorageDirectory, "practice.json")).Origin;
         Say(origin is not null, origin is null ? "No practice yet: sign in to Norlevia once." : $"Practice eCW address: {origin}.");
-        Say(ProcessCdpLaunch.EcwRunning(), ProcessCdpLaunch.EcwRunning() ? "eCW is running." : "eCW is not running.");
+        var running = ProcessCdpLaunch.EcwRunning();
+        Say(running, running ? "eCW is running." : "eCW is not running.");
         var targets = await EcwConnection.List(options.CdpUrl, CancellationToken.None);
         if (targets is null) Say(false, $"No eCW debugging endpoint at {options.CdpUrl}.");
         else if (origin is not null && !EcwTargets.CouldBe(targets, origin)) Say(false, "The eCW that is open is another practice's.");
@@ -377,23 +386,25 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
     {
         var clock = Stopwatch.StartNew();
         var id = request.TryGetProperty("id", out var given) ? given.Clone() : default;
-        string? category = null, detail = null;
-        JsonElement Refusal() => JsonSerializer.SerializeToElement(new { channel = "dravatia-response", id, error = "refused", diagnostic = new { category } });
+        string? category = null, detail = null, error = "refused";
+        JsonElement Refusal() => JsonSerializer.SerializeToElement(new { channel = "dravatia-response", id, error, diagnostic = new { category } });
         var answer = await practice.Gate(async ticket =>
         {
             try
             {
                 return JsonSerializer.SerializeToElement(new { channel = "dravatia-response", id, result = await Run(request, capture, ticket, token) });
             }
-            catch (Exception error) when (error is not OperationCanceledException || !token.IsCancellationRequested)
+            catch (Exception failure) when (failure is not OperationCanceledException || !token.IsCancellationRequested)
             {
-                (category, detail) = error switch
+                (category, detail) = failure switch
                 {
                     EcwRefusal refusal => (refusal.Category, refusal.Detail),
                     OperationCanceledException or TimeoutException => ("launcher_page_response_timeout", "timeout"),
                     WebSocketException or IOException => ("launcher_connection_failure", null),
                     _ => ("launcher_cdp_failure", null),
                 };
+                // What failed in eCW's page, its page gone among it, is "failed": the Companion recovers it once.
+                if (Local(request) is null && (failure is not EcwRefusal || detail is null && category == "launcher_target_missing")) error = "failed";
                 return Refusal();
             }
         }, () =>
@@ -459,7 +470,7 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
         try
         {
             var choice = await EcwTargets.Select(await List(options.CdpUrl, token) ?? [], profile.EcwOrigin, EcwTargets.ProbeSignedIn, token);
-            page = choice.Target ?? page;
+            page = choice.Target;
             session.Bridge.Rotate();
             LauncherLog.Recovery("ecw.recover", choice.Target is null ? "failed" : "ok",
                 new { category = choice.Category is null ? null : LauncherLog.EcwCategory(choice.Category) }, error: choice.Target is null);
