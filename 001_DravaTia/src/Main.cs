@@ -403,7 +403,8 @@ internal sealed class EcwConnection(Options options, EcwOriginBinding practice)
                     WebSocketException or IOException => ("launcher_connection_failure", null),
                     _ => ("launcher_cdp_failure", null),
                 };
-                // What failed in eCW's page, its page gone among it, is "failed": the Companion recovers it once.
+                // A request that failed in eCW's page, or found no page, answers "failed", which the
+                // Companion recovers once; a refusal stays "refused".
                 if (Local(request) is null && (failure is not EcwRefusal || detail is null && category == "launcher_target_missing")) error = "failed";
                 return Refusal();
             }
