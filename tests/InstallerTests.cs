@@ -6,20 +6,6 @@ using Microsoft.Win32;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Xvfb resets once its last client has gone, and a display opened during that reset fails, as the run's
-/// first window can just after Mono's drawing library has opened the display and closed it. The run holds a
-/// display connection of its own from its start, so the server never resets while tests open and close windows.
-/// </summary>
-internal static class TestDisplay
-{
-    [System.Runtime.InteropServices.DllImport("libX11")]
-    private static extern IntPtr XOpenDisplay(IntPtr name);
-
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Hold() => XOpenDisplay(IntPtr.Zero);
-}
-
-/// <summary>
 /// Each test gets a working folder of its own, where setup looks for the vendor plugin under its
 /// Windows path and puts its Start menu folder. HOME is the test run's own (see the README).
 /// </summary>
