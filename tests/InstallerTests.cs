@@ -139,6 +139,7 @@ public sealed class InstallerTests : IDisposable
             Assert.True(launcher.WaitForExit(180_000));
             foreach (var name in new[] { "LauncherLog", "EcwLifetime", "EcwTargets", "ProcessCdpLaunch", "WindowPlacement", "WebAuthSelfTest", "LauncherUpdate", "DebugCapture" })
                 Assert.Matches($"(?m)^(PASS: {name}|FAIL: {name}: )", said);
+            Assert.Contains("PASS: LauncherLog", said);
         }
 
         // A newer version installed, by the record or else by the uninstall entry.

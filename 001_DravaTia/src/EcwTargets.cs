@@ -5,10 +5,10 @@ internal static class EcwTargets {
     internal const string AppPath = "/mobiledoc/jsp/webemr/index.jsp";
     /// <summary>
     /// Evaluated inside the page, so it reads the page's live location rather than the debugger's
-    /// target URL.
+    /// target URL. The path ignores case, as in IsAppPage.
     /// </summary>
     internal const string SignedInExpression =
-        "location.pathname === '" + AppPath + "' && " +
+        "location.pathname.toLowerCase() === '" + AppPath + "'.toLowerCase() && " +
         "!!window.global?.TrUserId && !!window.global?.sessionDID";
 
     /// <summary>
