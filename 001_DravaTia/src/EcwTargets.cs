@@ -8,7 +8,7 @@ internal static class EcwTargets {
     /// target URL. The path ignores case, as in IsAppPage.
     /// </summary>
     internal const string SignedInExpression =
-        "location.pathname.toLowerCase() === '" + AppPath + "'.toLowerCase() && " +
+        "location.pathname.toLowerCase() === '" + AppPath + "' && " +
         "!!window.global?.TrUserId && !!window.global?.sessionDID";
 
     /// <summary>
