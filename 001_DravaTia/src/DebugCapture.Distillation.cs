@@ -10,9 +10,9 @@ using System.Xml.Linq;
 /// into shapes -- what a body is made of, never what it holds.
 /// </summary>
 internal sealed partial class DebugCapture {
-    /// <summary>Whether the node is a string value equal to <paramref name="name"/>.</summary>
-    private static bool IsScalar(JsonNode node, string name) =>
-        node is JsonValue value && value.TryGetValue<string>(out var text) && text == name;
+    /// <summary>Whether the node is a string value equal to <paramref name="expected"/>.</summary>
+    private static bool IsStringValue(JsonNode node, string expected) =>
+        node is JsonValue value && value.TryGetValue<string>(out var text) && text == expected;
 
     /// <summary>
     /// Reads XML into its shape over a DTD-refusing, resolver-free, 20 MB-capped reader.
@@ -53,7 +53,7 @@ internal sealed partial class DebugCapture {
         if (children.Count == 0 && attributes.Count == 0) return "string";
         var names = new List<string>();
         var values = new List<JsonNode>();
-        var allScalar = true; var allStructured = true;
+        var allRecords = true; var allLists = true;
         foreach (var group in children.GroupBy(child => child.Name.LocalName)) {
             var same = group.ToList();
             // A repeated group gets its own counter, starting at 1 for the wrapping [count, shape]
@@ -74,9 +74,9 @@ internal sealed partial class DebugCapture {
             values.Add(same.Count > 1 ? new JsonArray { same.Count, merged } : merged);
             // Stays true only while every group is a single child that has children or attributes
             // of its own, which is one of the two cases passed to Keyed as uniform.
-            allScalar &= same.Count == 1 && (same[0].HasElements || same[0].Attributes()
+            allRecords &= same.Count == 1 && (same[0].HasElements || same[0].Attributes()
                 .Any(attribute => !attribute.IsNamespaceDeclaration));
-            allStructured &= same.Count > 1;
+            allLists &= same.Count > 1;
         }
         var shape = new JsonObject();
         foreach (var attribute in attributes) {
@@ -90,7 +90,7 @@ internal sealed partial class DebugCapture {
         if (names.Count == 0) return shape;
         // Keyed receives int.MaxValue as its limit, so here only the depth and the node budget
         // bound the children.
-        var keyed = (JsonObject)Keyed(names, values, allScalar || allStructured, int.MaxValue, depth, ref nodes);
+        var keyed = (JsonObject)Keyed(names, values, allRecords || allLists, int.MaxValue, depth, ref nodes);
         // an attribute already holding a name keeps it
         foreach (var (name, child) in keyed.ToList()) {
             // Each child node is detached before it is attached to shape; a JsonNode can have only
@@ -114,10 +114,10 @@ internal sealed partial class DebugCapture {
         if (mime.Contains("x-www-form-urlencoded")) return (FormDataShape(body), FormKeys(body));
         // Multipart bodies give field names only, never a shape.
         if (mime.Contains("multipart/")) return (null, MultipartKeys(contentType, body));
-        var mono = body.TrimStart();
+        var trimmed = body.TrimStart();
         // A body that starts with { or [ is tried as JSON whatever its content type says; if it
         // does not parse, the XML and form checks below still run.
-        if (mime.Contains("json") || mono.StartsWith('{') || mono.StartsWith('[')) {
+        if (mime.Contains("json") || trimmed.StartsWith('{') || trimmed.StartsWith('[')) {
             try {
                 // MaxDepth 64 makes deeply nested JSON throw JsonException instead of recursing
                 // without bound.
@@ -125,13 +125,13 @@ internal sealed partial class DebugCapture {
                 return (Shape(document.RootElement), null);
             } catch (JsonException) { }
         }
-        if (mime.Contains("xml") || mono.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase)) {
+        if (mime.Contains("xml") || trimmed.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase)) {
             return (XmlShape(body), null);
         }
         // A body that starts with &lt; is XML that was HTML-escaped; it is shaped only when
         // decoding yields a leading '<'.
-        if (mono.StartsWith("&lt;", StringComparison.Ordinal)) {
-            var decoded = WebUtility.HtmlDecode(mono);
+        if (trimmed.StartsWith("&lt;", StringComparison.Ordinal)) {
+            var decoded = WebUtility.HtmlDecode(trimmed);
             if (decoded.TrimStart().StartsWith('<')) return (XmlShape(decoded), null);
         }
         // text/plain is read like x-www-form-urlencoded when it carries the key=value shape;
@@ -140,9 +140,9 @@ internal sealed partial class DebugCapture {
             // A content type that is empty or text/plain is read as a form only when it matches
             // the key=value pattern, and still returns nothing when no FormData field holds
             // readable XML.
-            if (PlainForm.IsMatch(mono)) {
-                var form = FormDataShape(mono);
-                if (form != null) return (form, FormKeys(mono));
+            if (PlainForm.IsMatch(trimmed)) {
+                var form = FormDataShape(trimmed);
+                if (form != null) return (form, FormKeys(trimmed));
             }
         }
         return (null, null);
@@ -264,13 +264,13 @@ internal sealed partial class DebugCapture {
           const buffer = []; const watched = new WeakSet(); const routes = new WeakMap(); let docs = []; let stopped = false; let drained = Date.now();
           // A page that clicks itself in a loop could fill eCW's memory: past a number, or a
           // size, no clinician reaches between two drains -- a control of thousands of classes
-          // clicked in a loop is all size (R23) -- counted, and said with the next (R21).
+          // clicked in a loop is all size -- counted, and said with the next.
           // Its size as its words' characters, each class a string of its own besides.
           const runaway = 100000, runawayChars = 16 * 1024 * 1024; let lost = 0, chars = 0;
           const keep = (entry) => { let size = 64;
             for (const value of Object.values(entry)) size += Array.isArray(value) ? value.reduce((n, word) => n + String(word).length + 16, 0) : String(value).length;
             if (buffer.length >= runaway || chars + size > runawayChars) { lost++; return; }
-            // What was lost before it said before it, at its time: never after what came later (R26).
+            // What was lost before it said before it, at its time: never after what came later.
             if (lost) { buffer.push({ lost, at: entry.at }); chars += 64; lost = 0; }
             chars += size; buffer.push(entry) };
           const record = (event) => { if (stopped) return; if (buffer.length >= runaway) { lost++; return; } try {

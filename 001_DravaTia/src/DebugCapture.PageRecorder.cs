@@ -110,13 +110,13 @@ internal sealed partial class DebugCapture {
             if (type == "Document" && Text(parameters, "frameId") == targetId) {
                 write("ecw.screen", new Dictionary<string, object> { ["frame"] = TemplatePath(url?.AbsolutePath ?? Parts(address).Path), ["top"] = true });
             }
-            var (path, query, secret) = url != null ? await Address(url, documentUrl)
+            var (path, query, encrypted) = url != null ? await Address(url, documentUrl)
                 : (TemplatePath(Parts(address).Path), QueryKeys(Parts(address).Query), false);
             var verb = Text(request, "method").ToUpperInvariant();
             var waitingRequest = new Request {
                 Method = Methods.Contains(verb) ? verb : "OTHER", Path = path, Frame = TemplatePath(Parts(documentUrl).Path),
                 By = IsNorlevia(parameters) ? "norlevia" : "ecw", Type = type.ToLowerInvariant(), Query = query,
-                Encrypted = secret, Start = time ?? double.NaN, ContentType = Header(request, "Content-Type"),
+                Encrypted = encrypted, Start = time ?? double.NaN, ContentType = Header(request, "Content-Type"),
             };
             var posted = request.TryGetProperty("postData", out var postData) && postData.ValueKind == JsonValueKind.String ? postData.GetString() : null;
             waitingRequest.HasPostData = posted != null

@@ -44,7 +44,7 @@ internal sealed partial class DebugCapture
         Check(TemplatePath("/x/file-" + string.Concat(Enumerable.Repeat("g1", 45)) + ".pdf") == "/x/{x}" && KeyOf("@ICDResponse") == "@ICDResponse", "a part past the Engine's bound, or an attribute's name");
         string longPath = "/" + string.Join('/', Enumerable.Repeat(new string('g', 99), MapKeys)) + "/ICDResponseForPatientNotes";
         Check(TemplatePath("/x/abcdef0123456789\n") == "/x/{x}" && TemplatePath("/x/status\n") == "/x/{x}" && TemplatePath(longPath) == longPath && longPath.Length > MaxShapeNodes, "a newline, or a long path: " + TemplatePath(longPath).Length);
-        Check(Token("patient12345678a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") == "patient{n}{id}" && Token("xGhKJmQwZpLsRtUv") == "{id}" && TemplatePath("/fhir/Encounter/xGhKJmQwZpLsRtUv") == "/fhir/Encounter/{id}" && Token("patient-7") == "patient-{n}" && TemplatePath("/export/1950-2-1.pdf") == "/export/{n}-{n}-{n}.pdf" && KeyOf("status\n") == "{key}" && KeyOf("line1") == "line1" && TagOf("H1") == "h1" && TagOf("7654321") == null && VocabularyWord("Tab") == "tab" && VocabularyWord("row2") == null && Token("getRxSummaryDetails") == "getRxSummaryDetails" && KeyOf("{id}_entry") == "{id}_entry" && Token(Token("a0f9e8d7c6b5a4f3e9-and-b0f9e8d7c6b5a4f3e9")) == "{id}-and-{id}" && TemplatePath(TemplatePath("/x/12/y")) == "/x/{n}/y", "round-4 templating: " + Token("patient12345678a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") + " " + TemplatePath("/export/1950-2-1.pdf"));
+        Check(Token("patient12345678a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") == "patient{n}{id}" && Token("xGhKJmQwZpLsRtUv") == "{id}" && TemplatePath("/fhir/Encounter/xGhKJmQwZpLsRtUv") == "/fhir/Encounter/{id}" && Token("patient-7") == "patient-{n}" && TemplatePath("/export/1950-2-1.pdf") == "/export/{n}-{n}-{n}.pdf" && KeyOf("status\n") == "{key}" && KeyOf("line1") == "line1" && TagOf("H1") == "h1" && TagOf("7654321") == null && VocabularyWord("Tab") == "tab" && VocabularyWord("row2") == null && Token("getRxSummaryDetails") == "getRxSummaryDetails" && KeyOf("{id}_entry") == "{id}_entry" && Token(Token("a0f9e8d7c6b5a4f3e9-and-b0f9e8d7c6b5a4f3e9")) == "{id}-and-{id}" && TemplatePath(TemplatePath("/x/12/y")) == "/x/{n}/y", "templating: " + Token("patient12345678a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") + " " + TemplatePath("/export/1950-2-1.pdf"));
         Check(Token("patienta0f9e8d7c6b5a4f3e") == "patient{id}" && Token("row12a0f9e8d7c6b5a4f3") == "row{id}" && Token(Token("row12a0f9e8d7c6b5a4f3")) == "row{id}" && KeyOf("patient12abcdefabcdefabcd") == "patient{id}" && TemplatePath("/x/patienta0f9e8d7c6b5a4f3e/y") == "/x/patient{id}/y", "a hex id glued to a word: " + Token("patienta0f9e8d7c6b5a4f3e"));
         Check(KeyOf("a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") == "{id}" && KeyOf("row_abcdef01abcdef23") == "row_{id}" && Token("doc-a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5") == "doc-{id}" && Token("addEventListener") == "addEventListener", "a hex id in a key or word: " + KeyOf("row_abcdef01abcdef23") + " " + Token("doc-a0f9e8d7-c6b5-4af3-a9d2-c0b1a2f3e4d5"));
         Check(TemplatePath("//a//b/") == "/a/b" && TemplatePath("/x/doc-abcdef0123456789.pdf") == "/x/doc-{id}.pdf", "empty segments or a hex id in a path: " + TemplatePath("//a//b/"));
@@ -584,8 +584,8 @@ internal sealed partial class DebugCapture
                   && page.Events[1].GetProperty("seq").GetInt64() == 2
                   && page.Events[1].GetProperty("recording_id").GetString() == recording
                   && Path.GetFileName(capture.Log.PathFor(now)) == "debug-20261022.jsonl", "the recording's file");
-            new LauncherLog(folder, () => now, "launcher", "action", 5242880L, false).Append("app.start", "ok", null);
-            Check(capture.Log.Read(null, 200, 49152, 1048576).Events.Count == 2 && new LauncherLog(folder, () => now, "launcher", "action", 5242880L, false).Read(null, 200, 49152, 1048576).Events.Count == 1, "the two logs mixed");
+            new LauncherLog(folder, () => now, "launcher", "action", LauncherLog.MaxFileBytes, false).Append("app.start", "ok", null);
+            Check(capture.Log.Read(null, 200, 49152, 1048576).Events.Count == 2 && new LauncherLog(folder, () => now, "launcher", "action", LauncherLog.MaxFileBytes, false).Read(null, 200, 49152, 1048576).Events.Count == 1, "the two logs mixed");
 
             epoch = 2;
             capture.Write("ecw.screen", new Dictionary<string, object> { ["frame"] = "/r" }, recording, 1);
@@ -653,7 +653,7 @@ internal sealed partial class DebugCapture
                 ConnectTimeout = TimeSpan.FromMilliseconds(200);
                 capture.Set(true, "companion", nextRecording, 3);
                 capture.Track([("T2", "https://ecw.test/", $"ws://127.0.0.1:{((IPEndPoint)unanswering.LocalEndpoint).Port}/devtools/page/T2")]);
-                for (int wait = 0; wait < MapKeys && !capture.sessions.IsEmpty; wait++)
+                for (int wait = 0; wait < 40 && !capture.sessions.IsEmpty; wait++)
                 {
                     Thread.Sleep(100);
                 }
@@ -765,7 +765,7 @@ internal sealed partial class DebugCapture
                 flood.Write("ecw.screen", new Dictionary<string, object> { ["frame"] = "/a" }, recording, 1);
             }
             bytesFree = 100;
-            for (int i = 0; i < MapKeys; i++)
+            for (int i = 0; i < 40; i++)
             {
                 flood.Write("ecw.screen", new Dictionary<string, object> { ["frame"] = "/a" }, recording, 1);
             }

@@ -6,7 +6,7 @@ using System.Net.WebSockets;
 
 internal sealed partial class DebugCapture {
     internal sealed partial class PageRecorder {
-        private async Task<(string path, List<string> keys, bool secret)> Address(Uri url, string documentUrl) {
+        private async Task<(string path, List<string> query, bool encrypted)> Address(Uri url, string documentUrl) {
             string? secret = EncryptedPart(url);
             if (secret == null) return (TemplatePath(url.AbsolutePath), QueryKeys(url.Query), false);
             string? plain = DecryptAddress(secret, keys);
@@ -56,9 +56,9 @@ internal sealed partial class DebugCapture {
                 }
                 // Screen changes carry "screen": true. "top" is true only when the JSON value is
                 // literally true.
-                if (item.TryGetProperty("screen", out var top) && top.ValueKind == JsonValueKind.True) {
+                if (item.TryGetProperty("screen", out var screen) && screen.ValueKind == JsonValueKind.True) {
                     Dictionary<string, object?> value = new() { ["frame"] = TemplatePath(Text(item, "frame")),
-                        ["top"] = item.TryGetProperty("top", out var foreground) && foreground.ValueKind == JsonValueKind.True };
+                        ["top"] = item.TryGetProperty("top", out var top) && top.ValueKind == JsonValueKind.True };
                     string route = Text(item, "route");
                     if (route.Length > 0) value["route"] = TemplatePath(route);
                     if (Seen(item) is { } shownAt) value["at"] = shownAt;
@@ -286,7 +286,7 @@ internal sealed partial class DebugCapture {
                 // no pending entry and is ignored.
                 if (root.TryGetProperty("id", out var id) && id.TryGetInt32(out int commandId)) {
                     if (pending.TryRemove(commandId, out var waiting))
-                        waiting.TrySetResult(root.TryGetProperty("result", out var result0) ? result0 : null);
+                        waiting.TrySetResult(root.TryGetProperty("result", out var commandResult) ? commandResult : null);
                     continue;
                 }
                 if (!root.TryGetProperty("method", out var methodElement)) continue;
@@ -425,8 +425,8 @@ internal sealed partial class DebugCapture {
             byte[] payload = System.Text.Encoding.UTF8.GetBytes(text);
             // 0x81 marks a final text frame. The two length forms cover payloads up to 65535
             // bytes.
-            byte[] length = payload.Length < 126 ? [0x81, (byte)payload.Length] : [0x81, 126, (byte)(payload.Length >> 8), (byte)payload.Length];
-            await stream.WriteAsync(length, stopping.Token); await stream.WriteAsync(payload, stopping.Token);
+            byte[] header = payload.Length < 126 ? [0x81, (byte)payload.Length] : [0x81, 126, (byte)(payload.Length >> 8), (byte)payload.Length];
+            await stream.WriteAsync(header, stopping.Token); await stream.WriteAsync(payload, stopping.Token);
         }
         /// <summary>
         /// Cancelling stopping ends the accept loop and any reads in progress.

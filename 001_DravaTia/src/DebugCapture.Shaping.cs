@@ -85,8 +85,7 @@ internal sealed partial class DebugCapture {
         if (leftMap || rightMap) {
             // Once mapped, names are never kept: a named object joins a map as its values, a
             // record among the others.
-            var merged = Merge(MapValue(left), MapValue(right), ref nodes);
-            return new JsonObject { ["{map}"] = merged };
+            return new JsonObject { ["{map}"] = Merge(MapValue(left), MapValue(right), ref nodes) };
         }
         var shape = (JsonObject)left.DeepClone();
         foreach (var (name, value) in right) {
@@ -159,7 +158,7 @@ internal sealed partial class DebugCapture {
     }
 
     private static bool OneKind(List<JsonNode> values) {
-        if (!values.All(value => value is not JsonValue || IsScalar(value, "cut"))) return false;
+        if (!values.All(value => value is not JsonValue || IsStringValue(value, "cut"))) return false;
         return values.All(value => value is not JsonArray) || values.All(value => value is not JsonObject);
     }
 
