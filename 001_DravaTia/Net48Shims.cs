@@ -1,4 +1,4 @@
-// Additive net48 shims: each fills one .NET 5-8 API that neither Polyfill 11.4.5 nor any served
+// Additive net48 shims: each fills one .NET Core 2.1-8 API that neither Polyfill 11.4.5 nor any served
 // package provides, so the modern call sites compile unchanged. Compiled only for .NET Framework.
 // [Embedded] (Microsoft.CodeAnalysis.EmbeddedAttribute, defined by Polyfill when the project sets
 // <PolyUseEmbeddedAttribute>true</PolyUseEmbeddedAttribute>) hides these internals from projects that

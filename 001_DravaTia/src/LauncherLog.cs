@@ -379,7 +379,7 @@ internal sealed class LauncherLog
                         // gained its first line during this read. With a stale head the cursor
                         // would look like a different file next time, and the day would be sent
                         // twice.
-                        if (position == 0) head = Fingerprint(whole[..Math.Min(whole.Length, 65536)]);
+                        if (position == 0) head = Fingerprint(whole[..Math.Min(whole.Length, HeadBytes)]);
                         if (AsEvent(Encoding.UTF8.GetString(raw), recordKey) is { } parsed)
                         {
                             // There are two limits on a page. First, it holds at most maxEvents
@@ -500,14 +500,14 @@ internal sealed class LauncherLog
         // Fingerprints the first line, capped at 64 KiB. A first line longer than the cap uses its
         // first 65536 bytes. A file with no complete first line yet gives "", which cannot match a
         // head taken once the line is whole.
-        while (head.Length < 65536 && (chunk = stream.Read(buffer)) > 0)
+        while (head.Length < HeadBytes && (chunk = stream.Read(buffer)) > 0)
         {
             var found = Array.IndexOf(buffer, (byte)'\n', 0, chunk);
             head.Write(buffer, 0, found < 0 ? chunk : found);
             if (found >= 0) return Fingerprint(head.GetBuffer().AsSpan(0,
-                (int)Math.Min(head.Length, 65536)));
+                (int)Math.Min(head.Length, HeadBytes)));
         }
-        return head.Length >= 65536 ? Fingerprint(head.GetBuffer().AsSpan(0, 65536)) : "";
+        return head.Length >= HeadBytes ? Fingerprint(head.GetBuffer().AsSpan(0, HeadBytes)) : "";
     }
 
     /// <summary>
@@ -735,9 +735,9 @@ internal sealed class LauncherLog
                 laterLog.Append("app.stop", "stopped");
                 var cursor = laterLog.Read(null, 200, 49_152, 1_048_576).Next;
                 File.Delete(laterLog.PathFor(now));
-                var tomorrowLog = new LauncherLog(other, () => now.AddSeconds(regrown));
-                for (int i = 0; i < regrown; i++) tomorrowLog.Append("app.reload", "ok");
-                if (tomorrowLog.Read(cursor).Events.Count != regrown)
+                var replacementLog = new LauncherLog(other, () => now.AddSeconds(regrown));
+                for (int i = 0; i < regrown; i++) replacementLog.Append("app.reload", "ok");
+                if (replacementLog.Read(cursor).Events.Count != regrown)
                     throw new Exception($"A replaced day's file with {regrown} new lines was not read from its top.");
             }
             // A day's file that cannot be read does not make the read return nothing: the day before
@@ -776,11 +776,11 @@ internal sealed class LauncherLog
             File.WriteAllText(Path.Combine(longer, "launcher-20260917.jsonl"), new string('x', 70 * 1024) + "\n");
             var spanning = new LauncherLog(longer, () => now);
             for (int i = 0; i < 1000; i++) spanning.Append("ecw.request", "slow", new { duration_ms = 12_000L + i });
-            var read200 = spanning.Read(null, maxEvents: 5000, int.MaxValue, int.MaxValue);
+            var allRead = spanning.Read(null, maxEvents: 5000, int.MaxValue, int.MaxValue);
             spanning.Append("app.stop", "stopped");                      // After the long line
-            var stop2 = spanning.Read(read200.Next);                     // finds a newline where the
-            if (read200.Events.Count != 1000 || read200.More ||          // reader's chunk began.
-                read200.Events[999].GetProperty("duration_ms").GetInt64() != 12_999 ||
+            var stop2 = spanning.Read(allRead.Next);                     // finds a newline where the
+            if (allRead.Events.Count != 1000 || allRead.More ||          // reader's chunk began.
+                allRead.Events[999].GetProperty("duration_ms").GetInt64() != 12_999 ||
                 stop2.Events.Count != 1 || stop2.Events[0].GetProperty("action").GetString() != "app.stop")
                 throw new Exception("A launcher log line across the reader's chunks, or after a long first line, was misread.");
             // A line still being written when it is read is left until it is whole, exactly once.
@@ -847,8 +847,7 @@ internal sealed class LauncherLog
                 Directory.CreateDirectory(aligned);
                 File.WriteAllBytes(Path.Combine(aligned, "launcher-20260917.jsonl"),
                     Encoding.UTF8.GetBytes(mark + """{"action":"app.start","outcome":"ok"}""" + "\n"));
-                var alignedLog = new LauncherLog(aligned, () => now);
-                if (alignedLog.Read(null).Events.Count != 1)
+                if (new LauncherLog(aligned, () => now).Read(null).Events.Count != 1)
                     throw new Exception("A launcher log's first line was not read after its byte-order mark.");
             }
             // A day's file cut back shorter than what was read is read from its top.
@@ -910,10 +909,9 @@ internal sealed class LauncherLog
 
             // The standard fields cannot be forged by the event's own.
             log.Append("app.reload", "ok", new { machine_id = "machine-forged", source = "companion", session_id = "x" });
-            var written = File.ReadAllLines(log.PathFor(now));
-            var written5 = written[^1];
-            if (written5.Contains("machine-forged") || written5.Contains("\"source\":\"companion\"") ||
-                written5.Contains("\"session_id\":\"x\""))
+            var lastLine = File.ReadAllLines(log.PathFor(now))[^1];
+            if (lastLine.Contains("machine-forged") || lastLine.Contains("\"source\":\"companion\"") ||
+                lastLine.Contains("\"session_id\":\"x\""))
                 throw new Exception("A launcher log field overrode the event's own.");
 
             // A log folder that cannot be read reads nothing, and keeps its cursor.
@@ -923,7 +921,7 @@ internal sealed class LauncherLog
             if (nowhere.Events.Count != 0 || nowhere.Next != after)
                 throw new Exception("An unreadable launcher log folder read events, or lost the cursor.");
 
-            // Every eCW operation the Device makes is its own failure; a request for one is not.
+            // Every eCW operation the Companion page asks for has an action of its own; any other is ecw.request.
             foreach (var (operation, expected) in new[]
             {
                 ("read-schedule-provider", "ecw.read_schedule"), ("read-open-encounter", "ecw.read_open_chart"),
@@ -978,10 +976,10 @@ internal sealed class LauncherLog
                 !File.Exists(HistoryFile(twoAgo)) || !File.Exists(HistoryFile(oneAgo)))
                 throw new Exception("A recording's day was deleted before the page had sent it.");
             // A log not made to delete what it sent deletes nothing, whatever its prefix.
-            var agedAway = new LauncherLog(sent, () => now);
-            agedAway.DeleteRead(agedAway.Read(null).Next);
+            var keeping = new LauncherLog(sent, () => now);
+            keeping.DeleteRead(keeping.Read(null).Next);
             new LauncherLog(sent, () => now, "debug", "kind").DeleteRead(pageOne.Next);
-            if (!File.Exists(agedAway.PathFor(twoAgo)) || !File.Exists(HistoryFile(twoAgo)))
+            if (!File.Exists(keeping.PathFor(twoAgo)) || !File.Exists(HistoryFile(twoAgo)))
                 throw new Exception("A log not made to delete what was sent deleted a day.");
             // A sent day that gained a line is kept; every other sent day is deleted, and today's never is.
             RecordsDay(oneAgo).Record("ecw.screen", new { frame = "/b2" });
