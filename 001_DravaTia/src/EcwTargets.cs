@@ -39,8 +39,8 @@ internal static class EcwTargets {
         var candidates = targets.Where(t => IsAppPage(t, ecwOrigin)).ToArray();
         if (candidates.Length == 0)
             return new EcwTargetChoice(null, "launcher_target_missing", 0, 0, 0);
-        // A single app page is taken without probing, so SignedInPages stays 0 even if nobody is
-        // signed in.
+        // A single app page is taken without probing, even if nobody is signed in; SignedInPages
+        // stays 0.
         if (candidates.Length == 1)
             return new EcwTargetChoice(candidates[0], null, 1, 0, 0);
         var signedIn = new List<CdpTarget>();
@@ -64,12 +64,12 @@ internal static class EcwTargets {
         if (!Uri.TryCreate(target.WebSocketDebuggerUrl, UriKind.Absolute, out var endpoint) || !endpoint.IsLoopback)
             return null;
         try {
-            using var auth = CancellationTokenSource.CreateLinkedTokenSource(token);
-            auth.CancelAfter(TimeSpan.FromSeconds(3));
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            deadline.CancelAfter(TimeSpan.FromSeconds(3));
             using var socket = new ClientWebSocket();
-            await socket.ConnectAsync(endpoint, auth.Token);
+            await socket.ConnectAsync(endpoint, deadline.Token);
             var result = await new CdpClient(socket).Call("Runtime.evaluate",
-                new { expression = SignedInExpression, returnByValue = true }, auth.Token);
+                new { expression = SignedInExpression, returnByValue = true }, deadline.Token);
             if (result.TryGetProperty("exceptionDetails", out _)) return null;
             // Only a JSON true or false counts as an answer; a missing or non-boolean value yields
             // null, and GetProperty throws when "result" or "value" is absent, which the catch-all

@@ -54,7 +54,7 @@ internal sealed class LauncherUpdate
 
     private LauncherRelease? ready;
 
-    /// <summary>True once repeated failures are handed to the page.</summary>
+    /// <summary>True once a failure is handed to the page.</summary>
     private volatile bool failed;
 
     private bool installing;
@@ -116,8 +116,8 @@ internal sealed class LauncherUpdate
 
     /// <summary>
     /// The updater this launcher should run, if it should at all: only for
-    /// the installed copy of a released build, with a feed and an install
-    /// folder in its profile, and no companion debug port.
+    /// the installed copy of a released build started with --process-cdp, with
+    /// a feed and an install folder in its profile, and no companion debug port.
     /// </summary>
     internal static LauncherUpdate? For(Options options)
     {
@@ -166,7 +166,7 @@ internal sealed class LauncherUpdate
 
     /// <summary>
     /// Keeps checking until shutdown. The first check waits for the rest of
-    /// startup, so opening the library is never held up by it.
+    /// startup, so the launcher's start is never held up by it.
     /// </summary>
     internal async Task RunAsync(CancellationToken token)
     {
@@ -326,8 +326,7 @@ internal sealed class LauncherUpdate
         {
             throw new JsonException("version.json is larger than any release record");
         }
-        string text = Encoding.UTF8.GetString(bytes, 0, length);
-        return LauncherRelease.Parse(text, this.channel)
+        return LauncherRelease.Parse(Encoding.UTF8.GetString(bytes, 0, length), this.channel)
             ?? throw new JsonException("version.json is not this channel's release");
     }
 
@@ -384,8 +383,7 @@ internal sealed class LauncherUpdate
             throw new HttpRequestException("The download did not carry on where it stopped.");
         }
         using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-        FileMode mode = resumed ? FileMode.Append : FileMode.Create;
-        using FileStream output = new(file, mode, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        using FileStream output = new(file, resumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         long length = resumed ? existing : 0;
         // A block at a time, written out as it comes; the whole setup is
         // never held in memory.
@@ -448,8 +446,8 @@ internal sealed class LauncherUpdate
     /// <summary>
     /// Before anything opens: if a ready release for a newer version still
     /// checks out against its record, setup starts. A failed attempt is not
-    /// repeated the same day. Times out rather than hold a library window
-    /// for a feed that is slow today.
+    /// repeated the same day. Times out rather than hold up the launcher's
+    /// start for a feed that is slow today.
     /// </summary>
     internal async Task<bool> InstallWaitingAtStart(CancellationToken token)
     {
@@ -578,8 +576,7 @@ internal sealed class LauncherUpdate
 
     private bool AttemptedToday(string version)
     {
-        (string Version, string Day)? attempt = this.Attempt();
-        return attempt is { Version: var seen, Day: var day } && seen == version && day == this.Today;
+        return this.Attempt() is { Version: var seen, Day: var day } && seen == version && day == this.Today;
     }
 
     /// <summary>
@@ -669,8 +666,8 @@ internal sealed class LauncherUpdate
 
     /// <summary>
     /// Proves the record, the versions' order and the update paths against a
-    /// feed that stands in for the real one. Each case uses its own folder,
-    /// so they do not depend on each other. No release is changed: both the
+    /// feed that stands in for the real one. Each case starts in a fresh, empty
+    /// folder; the feed carries over. No release is changed: both the
     /// feed and the setup it offers are made up for the test.
     /// </summary>
     internal static void SelfTest()
@@ -802,7 +799,7 @@ internal sealed class LauncherUpdate
                 string left = update.SetupFile(update.Ready!);
                 await File.WriteAllTextAsync(
                     update.AttemptFile,
-                    $"{"2026.10.06.2+1234567"} {day:yyyy-MM-dd}",
+                    $"2026.10.06.2+1234567 {day:yyyy-MM-dd}",
                     none);
                 LauncherUpdate kept = Make("");
                 await kept.CheckOnce(none);
@@ -946,7 +943,7 @@ internal sealed class LauncherUpdate
                 await update.CheckOnce(none);
                 await File.WriteAllTextAsync(
                     update.AttemptFile,
-                    $"{"2026.10.06.2+1234567"} {day:yyyy-MM-dd}",
+                    $"2026.10.06.2+1234567 {day:yyyy-MM-dd}",
                     none);
                 byte[] broken = RandomNumberGenerator.GetBytes(1_000);
                 feed.Setup = broken;
