@@ -1,6 +1,6 @@
 // net48 has no Application.SetHighDpiMode / HighDpiMode (added in .NET Core 3.0).
 // A C# 14 static extension member keeps the modern call site compiling unchanged.
-// On Windows/net48 the DPI mode comes from app.manifest / app.config instead; under Mono it is a no-op.
+// On net48 it is a no-op: the DPI mode is the Framework's default, as no app.manifest or app.config sets one.
 #if NETFRAMEWORK
 namespace System.Windows.Forms
 {

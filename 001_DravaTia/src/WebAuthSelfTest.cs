@@ -285,8 +285,8 @@ internal static class WebAuthSelfTest
                             "window.norleviaLauncher.showWindow('norlevia-command-center').then(shown => window.closedShown = shown);");
                         await Until(async () => await core.ExecuteScriptAsync("window.closedShown") == "false");
                         if (!bridged) throw new Exception("Bridge/authentication separation failed.");
-                        // Counts the cookies CompanionWindow treats as Easy Auth session cookies,
-                        // so this and the next count hold only those names.
+                        // Counts only the cookies CompanionWindow treats as Easy Auth session
+                        // cookies; HasCookie below looks for one name.
                         async Task<int> SessionCookies(string origin)
                             => (await core.CookieManager.GetCookiesAsync(origin))
                                 .Count(c => CompanionWindow.IsEasyAuthSession(c.Name));

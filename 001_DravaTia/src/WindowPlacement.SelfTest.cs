@@ -42,7 +42,7 @@ internal static partial class WindowPlacement
             // the area itself is that big.
             if (!screen.Contains(Default(screen))
                 || (screen.Width >= Minimum.Width && screen.Height >= Minimum.Height
-                    && !Becomes(screen, Default(screen))))
+                    && !Holds(screen, Default(screen))))
             {
                 throw new Exception($"The default Companion bounds leave {screen}.");
             }
@@ -114,7 +114,7 @@ internal static partial class WindowPlacement
                                 continue;
                             }
 
-                            if (!onto.Any(area => Becomes(area, fitted)))
+                            if (!onto.Any(area => Holds(area, fitted)))
                             {
                                 throw new Exception($"Saved Companion bounds {new Rectangle(x, y, width, height)} were fitted off-screen.");
                             }

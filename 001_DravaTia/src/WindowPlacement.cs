@@ -106,7 +106,7 @@ internal static partial class WindowPlacement
     /// Whether <paramref name="window"/> lies wholly on <paramref name="area"/>
     /// at no less than the minimum size.
     /// </summary>
-    internal static bool Becomes(Rectangle area, Rectangle window) =>
+    internal static bool Holds(Rectangle area, Rectangle window) =>
         area.Contains(window) && window.Width >= Minimum.Width && window.Height >= Minimum.Height;
 
     /// <summary>

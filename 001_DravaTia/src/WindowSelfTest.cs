@@ -166,8 +166,8 @@ internal static class WindowSelfTest
         companion.SetExpanded(false);
         // Collapsed first, so the restart request is seen to expand the window by itself.
         companion.ApplyEcwOrigin(EcwOriginAnswer.RestartRequired);
-        if (!companion.Visible || !companion.IsExpanded || !companion.StatusRow.Item2
-            || !companion.StatusRow.Item1.Contains("Close eCW and Norlevia, then open Norlevia again"))
+        if (!companion.Visible || !companion.IsExpanded || !companion.StatusRow.Visible
+            || !companion.StatusRow.Text.Contains("Close eCW and Norlevia, then open Norlevia again"))
         {
             throw new Exception(
                 "Companion did not show the restart request.");
@@ -195,7 +195,7 @@ internal static class WindowSelfTest
         }
 
         companion.ApplyEcwOrigin(EcwOriginAnswer.Confirmed);
-        if (companion.IsExpanded || companion.StatusRow.Item1.Length > 0)
+        if (companion.IsExpanded || companion.StatusRow.Text.Length > 0)
         {
             throw new Exception(
                 "A confirmed eCW address left the restart request up.");

@@ -58,7 +58,7 @@ internal sealed record Edition(
     /// </summary>
     internal string StateFile => Path.Combine(InstallDir, "installation.json");
 
-    /// <summary>The runner keeps its update set here.</summary>
+    /// <summary>The launcher keeps its downloaded updates here.</summary>
     internal string UpdateDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "DravaTiaLauncher", Profile, "update");

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace ZalviVo;
 
 /// <summary>The launcher reads this back to know its profile and whether to
-/// run cdp.exe, so the two products never import each other.</summary>
+/// start eCW with --process-cdp, so the two products never import each other.</summary>
 internal record InstallationRecord(
     [property: JsonPropertyName("profile")] string Profile,
     [property: JsonPropertyName("processCdp")] bool ProcessCdp = true,

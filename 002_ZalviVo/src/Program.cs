@@ -135,8 +135,8 @@ internal static class Program
                 };
                 Application.Run(wait);
             }
-            // Reached after the dialog closes, so the launcher reopens even when the update has
-            // finished.
+            // Reached after the dialog closes, so the launcher reopens whether the update succeeded
+            // or failed.
             SetupActions.OpenLauncher();
             return;
         }

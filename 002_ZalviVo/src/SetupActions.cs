@@ -25,7 +25,7 @@ static partial class SetupActions
 
     internal static (long Date, long Build) ReleaseNumber(string version)
     {
-        // The date groups are joined into one number and the build is capped at 18 digits so it
+        // The date groups are joined into one number and the build has at most 18 digits so it
         // fits in a long. For example, "1234.56.78.9+abc1234" gives (12345678, 9). Any other text
         // gives (0, 0).
         var match = Regex.Match(version ?? "", @"^(\d{4})\.(\d{2})\.(\d{2})\.(\d{1,18})(\+|$)");
@@ -111,7 +111,7 @@ static partial class SetupActions
         // overwriting files it did not install.
         if (existing is null && (File.Exists(Path.Combine(installDir, "DravaTia.exe")) || File.Exists(Path.Combine(installDir, "ZalviVo.exe"))))
             throw new InvalidOperationException("This folder contains an unmanaged Norlevia installation. Move those files to a backup folder before using setup.");
-        // An update reads the version from the running launcher. Otherwise it comes from the state
+        // An update reads the version from the installed launcher's file. Otherwise it comes from the state
         // record, falling back to the uninstall entry's DisplayVersion.
         var currentVersion = updating ? FileVersionInfo.GetVersionInfo(Path.Combine(installDir, "DravaTia.exe")).ProductVersion :
             existing?.Version;
@@ -206,8 +206,7 @@ static partial class SetupActions
             {
                 // Runs in the background, so only the exception type name is written next to the
                 // running executable. Any failure to write it is ignored.
-                var marker = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "install-failed.txt");
-                File.WriteAllText(marker, exception.GetType().Name);
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "install-failed.txt"), exception.GetType().Name);
             }
             catch (Exception) { }
         }
