@@ -28,7 +28,10 @@ internal sealed record LauncherProfile(
     /// <summary>The eCW app page on the practice's address.</summary>
     public string EcwUrl => EcwOrigin + EcwTargets.AppPath;
 
-    /// <summary>Everything this profile keeps: its logs, practice.json, window.json, update/, the sign-out marker and the Companion's WebView2 data.</summary>
+    /// <summary>
+    /// Everything this profile keeps: its logs, practice.json, window.json, update/, the sign-out
+    /// marker and the Companion's WebView2 data.
+    /// </summary>
     public string StorageDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DravaTiaLauncher", Name);
 

@@ -383,7 +383,8 @@ internal sealed class LauncherUpdate
             throw new HttpRequestException("The download did not carry on where it stopped.");
         }
         using Stream body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-        using FileStream output = new(file, resumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        using FileStream output = new(file, resumed ? FileMode.Append : FileMode.Create,
+            FileAccess.Write, FileShare.None, 81920, useAsync: true);
         long length = resumed ? existing : 0;
         // A block at a time, written out as it comes; the whole setup is
         // never held in memory.
