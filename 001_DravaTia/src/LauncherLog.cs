@@ -130,7 +130,11 @@ internal sealed class LauncherLog
     {
         try
         {
-            var stored = File.ReadAllText(path).Trim();
+            // The file is read with writers let in, so a read outside the gate never keeps the
+            // gate's holder from writing the new id.
+            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read,
+                FileShare.ReadWrite));
+            var stored = reader.ReadToEnd().Trim();
             // Any content that is not exactly 'machine-' followed by 16 lowercase hex digits is
             // treated as missing and will be replaced. A PC or user name in the file is never
             // reused.
